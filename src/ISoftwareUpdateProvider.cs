@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using Microsoft.Win32;
-using Valrolio.Util;
 
 namespace Valrolio
 {

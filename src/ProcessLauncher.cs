@@ -107,7 +107,7 @@ namespace Valrolio
         }
 
         private static string POWERSHELL_EXE = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
-        public static int RunPowershellScript(string scriptPath, string scriptArgs, out string stdout, out string stderr, int timeout_ms)
+        public static int RunPowershellScript(string scriptPath, string scriptArgs, out string stdout, out string stderr, int timeout_ms = 0)
         {
             // Single quotes are doubled to fit inside a PowerShell single-quoted string, e.g.
             // C:\it's.ps1 becomes 'C:\it''s.ps1'.

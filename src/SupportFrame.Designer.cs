@@ -85,7 +85,7 @@ public class SupportFrame : UserControl
 
 		GuiProgressDialog progressDialog = new GuiProgressDialog(this, mTotalStepCount);
 		mSupportLog = new GenerateSupportLog(progressDialog);
-		mSupportLog.HasGui = true;
+		mSupportLog.HasGui = HasGui;
 
 		try
 		{

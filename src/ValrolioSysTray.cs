@@ -712,7 +712,7 @@ namespace Valrolio
         {
             Log.Debug("pcoip_control_center received notification that a software update is available.");
 
-            if (this.HasGui && arg.Trigger != SoftwareUpdateEventArgs.TriggerSource.Manual)
+            if (this.HasGui && arg.Trigger != SoftwareUpdateWorker.EventTrigger.Manual)
             {
                 AcknowledgeSoftwareUpdateNotification(false);
                 ShowSoftwareUpdateNotification(0);
@@ -906,7 +906,8 @@ namespace Valrolio
                     pipeSecurity.SetAccessRule(accessRule);
                     using (
                         NamedPipeServerStream pipeServer = new NamedPipeServerStream(
-                            mPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.WriteThrough, MAX_MSG_SIZE, MAX_MSG_SIZE, pipeSecurity,
+                            mPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.WriteThrough, MAX_MSG_SIZE, MAX_MSG_SIZE,
+                            Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null,
                             System.IO.HandleInheritability.None)
                     )
                     {
@@ -997,7 +998,7 @@ namespace Valrolio
                     int numDaysLeft = 0;
                     // Unparsable text leaves 0; negative counts are clamped to 0 below.
                     Int32.TryParse(value, out numDaysLeft);
-                    licensingFrame.LicenseStatus.State = (isGraceLicense) ? LicenseStatus.LicenseState.GraceLicense : LicenseStatus.LicenseState.ExpiringLicense;
+                    licensingFrame.LicenseStatus.State = (isGraceLicense) ? LicenseStatus.LicenseState.Grace : LicenseStatus.LicenseState.Valid;
                     licensingFrame.LicenseStatus.DaysUntilExpiry = numDaysLeft >= 0 ? numDaysLeft : 0;
                     break;
                 case "UnavailableStatusLicense":
@@ -1269,7 +1270,7 @@ namespace Valrolio
                 Log.Debug("Received PCoIPServerStart message. Notification acknowledged: " +
                           IsSoftwareUpdateNotificationAcknowledged() + "; update state: " + softwareUpdateFrame.UpdateWorker.State);
                 if (!IsSoftwareUpdateNotificationAcknowledged()
-                    && softwareUpdateFrame.UpdateWorker.State != SoftwareUpdateWorker.UpdateState.NoUpdateAvailable)
+                    && softwareUpdateFrame.UpdateWorker.State != SoftwareUpdateWorker.UpdateState.UpToDate)
                 {
                     Log.Debug("Redisplaying software update available notification.");
                     ShowSoftwareUpdateNotification(10000);
@@ -1389,6 +1390,19 @@ namespace Valrolio
 
             e.Cancel = true;
             base.OnClosing(e);
+        }
+
+        /// <summary>
+        /// Application.Exit goes ahead even though OnClosing cancelled it: Mono raises Closing on
+        /// that call as well, .NET raises only FormClosing.
+        /// </summary>
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (e.CloseReason == CloseReason.ApplicationExitCall)
+            {
+                e.Cancel = false;
+            }
+            base.OnFormClosing(e);
         }
 
         /// <summary>

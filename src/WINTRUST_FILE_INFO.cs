@@ -60,4 +60,38 @@ namespace Valrolio
             }
         }
     };
+
+    /// <summary>
+    /// The native WINTRUST_DATA layout up to dwUIContext. The file information is copied into
+    /// unmanaged memory that pFile points to.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct WINTRUST_DATA
+    {
+        public UInt32 cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public UiChoice dwUIChoice;
+        public RevocationCheckFlags fdwRevocationChecks;
+        public UnionChoice dwUnionChoice;
+        public IntPtr pFile;
+        public StateAction dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public TrustProviderFlags dwProvFlags;
+        public UIContext dwUIContext;
+
+        public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo) : this()
+        {
+            cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+            dwUIChoice = UiChoice.NoUI;
+            fdwRevocationChecks = RevocationCheckFlags.None;
+            dwUnionChoice = UnionChoice.File;
+            pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            dwStateAction = StateAction.Ignore;
+            dwProvFlags = TrustProviderFlags.RevocationCheckNone;
+            dwUIContext = UIContext.Execute;
+        }
+    }
 }

@@ -1,7 +1,6 @@
 using System;
 
 using Valrolio.Licensing;
-using Valrolio.Util;
 
 namespace Valrolio.Licensing
 {

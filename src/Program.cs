@@ -1,0 +1,29 @@
+using System;
+using System.Windows.Forms;
+
+namespace Valrolio
+{
+    static class Program
+    {
+        /// <summary>
+        /// "-supportbundle" builds the support bundle without the tray and ends. Otherwise the
+        /// arguments are the config path and the agent type. Config's monitor thread would keep the
+        /// process alive, so it is stopped either way.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            if (args.Length > 0 && args[0] == "-supportbundle")
+            {
+                new ValrolioSysTray(false, Constants.NO_CONFIG_PATH_AVAILABLE, null).CreateSupportFileCommandLine();
+            }
+            else
+            {
+                string configPath = args.Length > 0 ? args[0] : Constants.NO_CONFIG_PATH_AVAILABLE;
+                string agentType = args.Length > 1 ? args[1] : null;
+                Application.Run(new ValrolioSysTray(true, configPath, agentType));
+            }
+            Config.Instance.Cleanup();
+        }
+    }
+}
