@@ -141,9 +141,14 @@ namespace Valrolio.Tests
         /// <summary>
         /// The log file of the process with this id, read while it is still being written.
         /// </summary>
+        public static string LogFileOf(int pid)
+        {
+            return Directory.GetFiles(Utility.ApplicationLogFolder, "*_" + pid.ToString("X") + "_*.txt").FirstOrDefault();
+        }
+
         public static string LogOf(int pid)
         {
-            string file = Directory.GetFiles(Utility.ApplicationLogFolder, "*_" + pid.ToString("X") + "_*.txt").FirstOrDefault();
+            string file = LogFileOf(pid);
             if (file == null)
             {
                 return "";
@@ -181,6 +186,8 @@ namespace Valrolio.Tests
 
         public Tray()
         {
+            // The registry key and the working directory must be there before the program starts.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(TestHost).TypeHandle);
             mUiThread = new Thread(() =>
             {
                 Form = new ValrolioSysTray(true, Constants.NO_CONFIG_PATH_AVAILABLE, "standard");

@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace Valrolio.Tests
+{
+    /// <summary>
+    /// The built program, started by stubs/start.
+    /// </summary>
+    public class ProgramTests
+    {
+        private static void Exit(Process program)
+        {
+            TestHost.Agent("Exit");
+            program.WaitForExit(20000);
+        }
+
+        [Fact]
+        public void StartLogsAndWaitsForTheAgentWithTheTrayIcon()
+        {
+            var output = new StringBuilder();
+            using (Process program = TestHost.Start(output, "NoConfig", "standard"))
+            {
+                try
+                {
+                    Assert.True(TestHost.WaitFor(() => TestHost.Text(output).Contains("Tray icon created and displayed.")), TestHost.Text(output));
+                    Assert.Contains("Waiting for pipe connection...", TestHost.Text(output));
+                    Assert.DoesNotContain("Licensing is not supported.", TestHost.Text(output));
+                    string log = TestHost.LogOf(program.Id);
+                    Assert.Contains("PCoIP Control Panel", log);
+                    Assert.Contains("Process ID: " + program.Id, log);
+                }
+                finally
+                {
+                    Exit(program);
+                }
+            }
+        }
+
+        [Fact]
+        public void MarketplaceHostStartsWithoutTheLicensingTab()
+        {
+            TestHost.SetAgentValue("pcoip.host_platform", "AWS marketplace");
+            var output = new StringBuilder();
+            try
+            {
+                using (Process program = TestHost.Start(output, "NoConfig", "standard"))
+                {
+                    try
+                    {
+                        Assert.True(TestHost.WaitFor(() => TestHost.Text(output).Contains("Tray icon created and displayed.")), TestHost.Text(output));
+                        Assert.Contains("Licensing is not supported.", TestHost.Text(output));
+                        Assert.DoesNotContain("Checking license...", TestHost.Text(output));
+                    }
+                    finally
+                    {
+                        Exit(program);
+                    }
+                }
+            }
+            finally
+            {
+                TestHost.SetAgentValue("pcoip.host_platform", null);
+            }
+        }
+
+        [Fact]
+        public void ExitMessageEndsTheProgram()
+        {
+            var output = new StringBuilder();
+            using (Process program = TestHost.Start(output, "NoConfig", "standard"))
+            {
+                Assert.True(TestHost.WaitFor(() => TestHost.Text(output).Contains("Waiting for pipe connection...")), TestHost.Text(output));
+                Assert.Equal(0, TestHost.Agent("Exit"));
+                Assert.True(program.WaitForExit(20000), "the program did not end");
+                Assert.Contains("PCoIP Control Panel exited normally.", TestHost.LogOf(program.Id));
+            }
+        }
+
+        [Fact]
+        public void SupportBundleFromTheCommandLine()
+        {
+            var output = new StringBuilder();
+            using (Process program = TestHost.Start(output, "-supportbundle"))
+            {
+                Assert.True(program.WaitForExit(180000), "the bundle was not finished");
+                program.WaitForExit();
+                string bundle = TestHost.Text(output).Split('\n').Select(l => l.Trim())
+                    .Single(l => l.StartsWith(Utility.GetValrolioDataFolder("Support")) && l.EndsWith(".zip"));
+                Assert.StartsWith("supportbundle-agent-", Path.GetFileName(bundle));
+                using (ZipArchive zip = ZipFile.OpenRead(bundle))
+                {
+                    Assert.Contains(zip.Entries, e => e.Name == "PCoIPSupport_Log.txt");
+                    Assert.Contains(zip.Entries, e => e.Name == Path.GetFileName(TestHost.LogFileOf(program.Id)));
+                }
+                Assert.DoesNotContain("explorer:", TestHost.Text(output));
+            }
+        }
+    }
+}
