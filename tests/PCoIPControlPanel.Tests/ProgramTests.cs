@@ -16,7 +16,10 @@ namespace Valrolio.Tests
         private static void Exit(Process program)
         {
             TestHost.Agent("Exit");
-            program.WaitForExit(20000);
+            if (!program.WaitForExit(20000))
+            {
+                program.Kill();
+            }
         }
 
         [Fact]
@@ -74,10 +77,21 @@ namespace Valrolio.Tests
             var output = new StringBuilder();
             using (Process program = TestHost.Start(output, "NoConfig", "standard"))
             {
-                Assert.True(TestHost.WaitFor(() => TestHost.Text(output).Contains("Waiting for pipe connection...")), TestHost.Text(output));
-                Assert.Equal(0, TestHost.Agent("Exit"));
-                Assert.True(program.WaitForExit(20000), "the program did not end");
-                Assert.Contains("PCoIP Control Panel exited normally.", TestHost.LogOf(program.Id));
+                try
+                {
+                    // The exit runs on the window's thread, so the agent sends it once the tray is up.
+                    Assert.True(TestHost.WaitFor(() => TestHost.Text(output).Contains("Tray icon created and displayed.")), TestHost.Text(output));
+                    Assert.Equal(0, TestHost.Agent("Exit"));
+                    Assert.True(program.WaitForExit(20000), "the program did not end");
+                    Assert.Contains("PCoIP Control Panel exited normally.", TestHost.LogOf(program.Id));
+                }
+                finally
+                {
+                    if (!program.HasExited)
+                    {
+                        program.Kill();
+                    }
+                }
             }
         }
 
