@@ -195,13 +195,6 @@ namespace Valrolio.Tests
             });
             mUiThread.SetApartmentState(ApartmentState.STA);
             mUiThread.Start();
-            // OnLoad recreates the window's handle, and Mono drops what was posted to the old one:
-            // on a slow start the timer's request for the icon can be lost. The agent then asks for
-            // the icon again, as it can at any time.
-            if (!TestHost.WaitFor(() => Icon != null, 5000))
-            {
-                Assert.Equal(0, TestHost.Agent("CreateIcon"));
-            }
             Assert.True(TestHost.WaitFor(() => Icon != null), "no tray icon");
             Assert.True(TestHost.WaitFor(() => !TestHost.Field<System.ComponentModel.BackgroundWorker>(Licensing, "mCheckLicenseWorker").IsBusy));
         }
