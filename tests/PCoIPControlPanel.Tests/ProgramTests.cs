@@ -13,17 +13,11 @@ namespace Valrolio.Tests
     /// </summary>
     public class ProgramTests
     {
-        private static void Exit(Process program)
-        {
-            TestHost.Agent("Exit");
-            if (!program.WaitForExit(20000))
-            {
-                program.Kill();
-            }
-        }
-
-        [Fact]
-        public void StartLogsAndWaitsForTheAgentWithTheTrayIcon()
+        /// <summary>
+        /// Starts the tray program, waits for its tray icon, runs check with its output, and ends
+        /// it.
+        /// </summary>
+        private static void WithTray(Action<Process, string> check)
         {
             var output = new StringBuilder();
             using (Process program = TestHost.Start(output, "NoConfig", "standard"))
@@ -31,39 +25,46 @@ namespace Valrolio.Tests
                 try
                 {
                     Assert.True(TestHost.WaitFor(() => TestHost.Text(output).Contains("Tray icon created and displayed.")), TestHost.Text(output));
-                    Assert.Contains("Waiting for pipe connection...", TestHost.Text(output));
-                    Assert.DoesNotContain("Licensing is not supported.", TestHost.Text(output));
-                    string log = TestHost.LogOf(program.Id);
-                    Assert.Contains("PCoIP Control Panel", log);
-                    Assert.Contains("Process ID: " + program.Id, log);
+                    check(program, TestHost.Text(output));
                 }
                 finally
                 {
-                    Exit(program);
+                    if (!program.HasExited)
+                    {
+                        TestHost.Agent("Exit");
+                        if (!program.WaitForExit(20000))
+                        {
+                            program.Kill();
+                        }
+                    }
                 }
             }
+        }
+
+        [Fact]
+        public void StartLogsAndWaitsForTheAgentWithTheTrayIcon()
+        {
+            WithTray((program, output) =>
+            {
+                Assert.Contains("Waiting for pipe connection...", output);
+                Assert.DoesNotContain("Licensing is not supported.", output);
+                string log = TestHost.LogOf(program.Id);
+                Assert.Contains("PCoIP Control Panel", log);
+                Assert.Contains("Process ID: " + program.Id, log);
+            });
         }
 
         [Fact]
         public void MarketplaceHostStartsWithoutTheLicensingTab()
         {
             TestHost.SetAgentValue("pcoip.host_platform", "AWS marketplace");
-            var output = new StringBuilder();
             try
             {
-                using (Process program = TestHost.Start(output, "NoConfig", "standard"))
+                WithTray((program, output) =>
                 {
-                    try
-                    {
-                        Assert.True(TestHost.WaitFor(() => TestHost.Text(output).Contains("Tray icon created and displayed.")), TestHost.Text(output));
-                        Assert.Contains("Licensing is not supported.", TestHost.Text(output));
-                        Assert.DoesNotContain("Checking license...", TestHost.Text(output));
-                    }
-                    finally
-                    {
-                        Exit(program);
-                    }
-                }
+                    Assert.Contains("Licensing is not supported.", output);
+                    Assert.DoesNotContain("Checking license...", output);
+                });
             }
             finally
             {
@@ -74,25 +75,13 @@ namespace Valrolio.Tests
         [Fact]
         public void ExitMessageEndsTheProgram()
         {
-            var output = new StringBuilder();
-            using (Process program = TestHost.Start(output, "NoConfig", "standard"))
+            // The exit runs on the window's thread, so the agent sends it once the tray is up.
+            WithTray((program, output) =>
             {
-                try
-                {
-                    // The exit runs on the window's thread, so the agent sends it once the tray is up.
-                    Assert.True(TestHost.WaitFor(() => TestHost.Text(output).Contains("Tray icon created and displayed.")), TestHost.Text(output));
-                    Assert.Equal(0, TestHost.Agent("Exit"));
-                    Assert.True(program.WaitForExit(20000), "the program did not end");
-                    Assert.Contains("PCoIP Control Panel exited normally.", TestHost.LogOf(program.Id));
-                }
-                finally
-                {
-                    if (!program.HasExited)
-                    {
-                        program.Kill();
-                    }
-                }
-            }
+                Assert.Equal(0, TestHost.Agent("Exit"));
+                Assert.True(program.WaitForExit(20000), "the program did not end");
+                Assert.Contains("PCoIP Control Panel exited normally.", TestHost.LogOf(program.Id));
+            });
         }
 
         [Fact]
