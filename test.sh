@@ -23,14 +23,7 @@ done
 . stubs/env.sh
 # The tests keep their registry apart from the machine's.
 export MONO_REGISTRY_PATH=$(mktemp -d)
-n=90
-while [ -e /tmp/.X11-unix/X$n ] || [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
-export DISPLAY=:$n
-Xvfb $DISPLAY -screen 0 1024x768x24 -nolisten tcp > /dev/null 2>&1 &
-xvfb=$!
-trap 'kill $tray $xvfb 2> /dev/null; rm -rf "$MONO_REGISTRY_PATH"' EXIT
-for i in $(seq 100); do [ -e /tmp/.X11-unix/X$n ] && break; sleep 0.1; done
-trayer > /dev/null 2>&1 &
-tray=$!
+trap 'kill $display_pids 2> /dev/null; rm -rf "$MONO_REGISTRY_PATH"' EXIT
+start_display
 
 dotnet test PCoIPControlPanel.slnx --no-build
