@@ -5,7 +5,7 @@ set -e
 cd "$(dirname "$0")"
 
 missing=""
-for package in mono-complete xvfb trayer gcc libx11-dev; do
+for package in mono-complete xvfb trayer gcc libx11-dev xdotool; do
     dpkg -s $package > /dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then

@@ -21,7 +21,11 @@ namespace Valrolio
             {
                 string configPath = args.Length > 0 ? args[0] : Constants.NO_CONFIG_PATH_AVAILABLE;
                 string agentType = args.Length > 1 ? args[1] : null;
-                Application.Run(new ValrolioSysTray(true, configPath, agentType));
+                // Set here as well as in OnLoad: changed in OnLoad, it re-creates the window while
+                // Mono is still creating it, and Mono leaves a dead first copy on the screen.
+                ValrolioSysTray tray = new ValrolioSysTray(true, configPath, agentType);
+                tray.ShowInTaskbar = false;
+                Application.Run(tray);
             }
             Config.Instance.Cleanup();
         }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Management;
@@ -182,51 +181,21 @@ namespace Valrolio
         /// </summary>
         public static void CallDelegateOnMainThread(Control control, MethodInvoker method)
         {
-            Control owner = HandleOwner(control);
-            // Mono drops a window's handle for a moment while it re-creates it (OnLoad changes
-            // ShowInTaskbar): a control that was created and is not disposed gets it back.
-            for (int wait = 0; owner == null && wait < 100 && IsCreated(control); wait++)
-            {
-                Thread.Sleep(10);
-                owner = HandleOwner(control);
-            }
-
-            if (owner == null)
-            {
-                return;
-            }
-            if (owner.InvokeRequired)
-            {
-                owner.BeginInvoke(method);
-            }
-            else
-            {
-                method();
-            }
-        }
-
-        private static Control HandleOwner(Control control)
-        {
             for (Control c = control; c != null; c = c.Parent)
             {
                 if (c.IsHandleCreated)
                 {
-                    return c;
+                    if (c.InvokeRequired)
+                    {
+                        c.BeginInvoke(method);
+                    }
+                    else
+                    {
+                        method();
+                    }
+                    return;
                 }
             }
-            return null;
-        }
-
-        private static bool IsCreated(Control control)
-        {
-            for (Control c = control; c != null; c = c.Parent)
-            {
-                if (c.Created && !c.IsDisposed)
-                {
-                    return true;
-                }
-            }
-            return false;
         }
     }
 

@@ -1302,6 +1302,9 @@ namespace Valrolio
                 Log.Debug("Software update is not supported.");
                 tabControl.TabPages.Remove(softwareUpdateTab);
             }
+
+            // For Mono, which does not show the page that takes a removed page's place.
+            tabControl.SelectedTab.Show();
         }
 
         private void OnOpen(object sender, EventArgs e)

@@ -48,6 +48,7 @@ namespace Valrolio.Tests
             {
                 Assert.Contains("Waiting for pipe connection...", output);
                 Assert.DoesNotContain("Licensing is not supported.", output);
+                Assert.Single(TestHost.ShownWindows("^PCoIP Control Panel$"));
                 string log = TestHost.LogOf(program.Id);
                 Assert.Contains("PCoIP Control Panel", log);
                 Assert.Contains("Process ID: " + program.Id, log);
@@ -64,6 +65,8 @@ namespace Valrolio.Tests
                 {
                     Assert.Contains("Licensing is not supported.", output);
                     Assert.DoesNotContain("Checking license...", output);
+                    // The Support page takes the removed page's place; its button is shown.
+                    Assert.Single(TestHost.ShownWindows("^&Create...$"));
                 });
             }
             finally

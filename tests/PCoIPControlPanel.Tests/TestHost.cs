@@ -130,6 +130,24 @@ namespace Valrolio.Tests
             return process;
         }
 
+        /// <summary>
+        /// The windows shown on the display whose name matches pattern (xdotool's search).
+        /// </summary>
+        public static string[] ShownWindows(string pattern)
+        {
+            var info = new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + pattern + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+        }
+
         public static string Text(StringBuilder output)
         {
             lock (output)
@@ -191,6 +209,7 @@ namespace Valrolio.Tests
             mUiThread = new Thread(() =>
             {
                 Form = new ValrolioSysTray(true, Constants.NO_CONFIG_PATH_AVAILABLE, "standard");
+                Form.ShowInTaskbar = false;  // as Program.Main starts it
                 Application.Run(Form);
             });
             mUiThread.SetApartmentState(ApartmentState.STA);
