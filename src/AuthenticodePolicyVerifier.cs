@@ -12,7 +12,7 @@ namespace Valrolio
         internal static class NativeMethods
         {
             [DllImport("Wintrust.dll", EntryPoint = "WinVerifyTrust")]
-            internal static extern Int64 WinVerifyTrust(IntPtr hWnd, IntPtr pgActionID, IntPtr pWinTrustData);
+            internal static extern Int32 WinVerifyTrust(IntPtr hWnd, IntPtr pgActionID, IntPtr pWinTrustData);
         }
 
         private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid(
@@ -20,9 +20,9 @@ namespace Valrolio
             0xCD44,
             0x11d0, 0x8C, 0xC2, 0x00, 0xC0, 0x4F, 0xC2, 0x95, 0xEE);
 
-        private static Int64 WinVerifyTrust(String fileName)
+        private static Int32 WinVerifyTrust(String fileName)
         {
-            Int64 result = 0;
+            Int32 result = 0;
             // The using blocks free the unmanaged GUID and data buffers after the native call,
             // including when it throws.
             using (WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO(fileName, Guid.Empty))

@@ -309,14 +309,13 @@ namespace Valrolio
 
             if (item == null)
             {
-                Log.Error("Attempt to cast " + ConfigItems.GetItem(key).Type + " registry item " + key + " as " + typeof(T) + " failed; using system default value.");
+                Log.Error("Attempt to cast " + ConfigItems.GetItem(key)?.Type + " registry item " + key + " as " + typeof(T) + " failed; using system default value.");
                 return default(T);
             }
 
             string value;
 
-            // Volatile items skip the cache and are read on each call from the agent root by enum
-            // name.
+            // Volatile items skip the cache and are read on each call from the agent root.
             if (item.IsVolatile)
             {
                 value = GetRegistryValue(key);
@@ -351,7 +350,7 @@ namespace Valrolio
 
             if (item == null)
             {
-                Log.Error("Attempt to cast " + ConfigItems.GetItem(key).Type + " registry item " + key + " as " + typeof(T) + " failed; registry not set.");
+                Log.Error("Attempt to cast " + ConfigItems.GetItem(key)?.Type + " registry item " + key + " as " + typeof(T) + " failed; registry not set.");
                 return;
             }
 
@@ -374,8 +373,9 @@ namespace Valrolio
                 // only set the registry if specifically told to do so, this is for the non registry set key
                 if (saveToReg)
                 {
-                    // register value type is always a string due to how the pcoip vchannel stores values
-                    SetInRegistryValue(key.ToString(), dataValue, RegistryValueKind.String);
+                    // register value type is always a string due to how the pcoip vchannel stores values;
+                    // the name is the one ReadValues reads it back under
+                    SetInRegistryValue(GetDescriptiveConfigKeyName(key), dataValue, RegistryValueKind.String);
                 }
             }
         }
@@ -393,6 +393,7 @@ namespace Valrolio
                 if (configKey != null)
                 {
                     configKey.SetValue(keyName, value, type);
+                    configKey.Close();
                 }
             }
             catch (Exception e)
@@ -420,7 +421,7 @@ namespace Valrolio
 
                 if (configKey != null)
                 {
-                    value = (string) configKey.GetValue(key.ToString());
+                    value = (string) configKey.GetValue(GetDescriptiveConfigKeyName(key));
                     configKey.Close();
                 }
             }
@@ -495,6 +496,9 @@ namespace Valrolio
                     signaled = signaled - WAIT_OBJECT_0;
                 }
             }
+
+            NativeMethods.RegCloseKey(openKey);
+            NativeMethods.CloseHandle(handles[pcoipRegistryChangedEvent]);
         }
 
         #region NativeMethods
@@ -546,6 +550,9 @@ namespace Valrolio
                 IntPtr[] lpHandles,
                 bool bWaitAll,
                 UInt32 dwMilliseconds);
+
+            [DllImport("advapi32.dll")]
+            public static extern Int32 RegCloseKey(IntPtr hKey);
 
             [DllImport("Advapi32.dll")]
             public static extern Int32 RegNotifyChangeKeyValue(IntPtr hKey,

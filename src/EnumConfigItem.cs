@@ -47,6 +47,11 @@ namespace Valrolio
                 else
                 {
                     result = (TEnum) Enum.Parse(typeof(TEnum), registryValue);
+                    if (!Enum.IsDefined(typeof(TEnum), result))
+                    {
+                        // A number that names no member is taken as invalid too.
+                        throw new ArgumentException(registryValue + " is not a defined value.");
+                    }
                 }
             }
             catch (Exception ex)

@@ -107,7 +107,13 @@ namespace Valrolio
         /// <returns>32-bit integer</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // From the levels that == compares, so equal ramps hash alike.
+            int hash = 0;
+            for (int i = 0; Blue != null && i < Blue.Length; i++)
+            {
+                hash = hash * 31 + Red[i] + Green[i] + Blue[i];
+            }
+            return hash;
         }
 
         /// <summary>

@@ -667,6 +667,7 @@ namespace Valrolio
 
                     SupportLog("Logon Banner Caption enabled: " + !string.IsNullOrWhiteSpace(caption));
                     SupportLog("Logon Banner Text enabled: " + !isTextDisabled);
+                    key.Close();
                 }
                 else
                 {
@@ -1009,14 +1010,14 @@ namespace Valrolio
         /// </summary>
         internal void CreateSupportFile()
         {
-            // mProcessing is set before waiting on mSupportFileLock, so a second caller marks the
-            // run active again while an earlier run still holds the lock.
-            lock (mProcessingLock)
-            {
-                mProcessing = true;
-            }
+            // mProcessing is set once mSupportFileLock is held, so an earlier run that ends
+            // meanwhile cannot clear it for this one.
             lock (mSupportFileLock)
             {
+                lock (mProcessingLock)
+                {
+                    mProcessing = true;
+                }
                 long fileCount = 0;
                 long totalFileLength = 0;
                 int filesZipped = 0;
@@ -1205,6 +1206,7 @@ namespace Valrolio
                                     // entry would miss text still held in its buffer. SupportLog
                                     // calls after this point go to the debug log only.
                                     mSupportLogFileStream.Close();
+                                    mSupportLogFileStream = null;
                                     mFileInfoToCompletedDict.Clear();
                                     mFilenameToFileInfoDict.Clear();
                                     
@@ -1271,7 +1273,7 @@ namespace Valrolio
                         mProgressDialog.Reset();
                     }
                     // Cleared without mProcessingLock; the next CreateSupportFile sets it again
-                    // under the lock.
+                    // under both locks.
                     mProcessing = false;
                 }
             }
@@ -1352,7 +1354,6 @@ namespace Valrolio
 
         /// <summary>
         /// Always writes to the debug log; writes to the support log file only while it is open.
-        /// After it is closed in CreateSupportFile, writes go to a disposed writer.
         /// </summary>
         private void SupportLog(string message)
         {
@@ -1691,6 +1692,7 @@ namespace Valrolio
                     ".txt",
                                       regStringList.ToArray(),
                                       Encoding.Unicode);
+                valrolioKey.Close();
             }
         }
 
@@ -1820,6 +1822,7 @@ namespace Valrolio
                 int size = subStringList.Count();
 
                 GetRegistryEntries(subKey, subStringList, filter, depth + 1);
+                subKey.Close();
 
                 if (keyMatches || size != subStringList.Count())
                 {

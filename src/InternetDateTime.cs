@@ -46,6 +46,7 @@ namespace Valrolio
 
             for (int i = 0; i < ATTEMPTS; i++)
             {
+                System.Net.Sockets.TcpClient tc = null;
                 try
                 {
                     // Randomly pick a hostname from the NIST_SERVERS array
@@ -55,11 +56,11 @@ namespace Valrolio
                     Log.Debug("trying time server: " + Server);
 
                     //Open connection to the time server (13)
-                    System.Net.Sockets.TcpClient tc = new System.Net.Sockets.TcpClient(Server, SERVER_PORT);
+                    tc = new System.Net.Sockets.TcpClient(Server, SERVER_PORT);
                     tc.ReceiveTimeout = 1000;
 
-                    //Check that incoming data is available
-                    if (tc.Available > 0)
+                    //Check that the connection is open; the reply is read as it arrives
+                    if (tc.Connected)
                     {
                         Log.Debug("server connected");
 
@@ -88,6 +89,13 @@ namespace Valrolio
                         errorMessage += System.Environment.NewLine + ex.StackTrace;
                     }
                     Log.Debug(errorMessage);
+                }
+                finally
+                {
+                    if (tc != null)
+                    {
+                        tc.Close();
+                    }
                 }
             }
 

@@ -125,6 +125,8 @@ namespace Valrolio
 
         public static void Info(string message)
         {
+            Console.WriteLine(message);
+
             // "INFO " has a trailing space so all level tags are five characters wide and the
             // messages line up.
             sInstance.PrintMessage("INFO ", message);
@@ -132,6 +134,8 @@ namespace Valrolio
 
         public static void Error(string message)
         {
+            Console.WriteLine(message);
+
             sInstance.PrintMessage("ERROR", message);
         }
 

@@ -70,21 +70,34 @@ namespace Valrolio
                 Thread.ResetAbort();
 
                 Log.Error("Thread terminated, likely due to a timeout running " + fullCommand);
+                try
+                {
+                    // The program itself is still running; it is ended with its thread.
+                    p.Kill();
+                }
+                catch (System.Exception)
+                {
+                    // Not started, or already exited.
+                }
+                p.Dispose();
                 return;
             }
             catch (System.Exception)
             {
                 ErrorMessage = "OS error while executing " + fullCommand;
+                p.Dispose();
                 return;
             }
             ExeReturnCode = p.ExitCode;
             ExeStdOut = stdOutput.ToString();
             ExeStdErr = stdError;
+            p.Dispose();
         }
 
         /// <summary>
         /// Returns true only if InvokeExe finished within timeout_ms. On timeout the worker thread
-        /// is aborted and the output fields keep whatever had been set.
+        /// is aborted, which also ends the program, and the output fields keep whatever had been
+        /// set.
         /// </summary>
         public bool AsyncInvokeAndWait(int timeout_ms=10000)
         {
@@ -103,6 +116,8 @@ namespace Valrolio
                 return false;
             }
 
+            // On a timeout the aborted thread still sets the handle, so only here is it closed.
+            waitHandle.Close();
             return true;
         }
 

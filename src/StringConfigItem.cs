@@ -81,7 +81,7 @@ namespace Valrolio
             else
             {
                 logErrorWhenWriting(value);
-                return DefaultValue.ToString();
+                return DefaultValue;
             }
         }
 

@@ -63,9 +63,11 @@ public class SupportFrame : UserControl
 
 	private void StopProcessingThread()
 	{
-		if (mSupportLog != null)
+		// Read once: the worker's finally block may set mSupportLog to null at any time.
+		GenerateSupportLog supportLog = mSupportLog;
+		if (supportLog != null)
 		{
-			mSupportLog.HaltProcessing();
+			supportLog.HaltProcessing();
 		}
 
 		if (mProcessingThread != null && mProcessingThread.IsAlive)
@@ -226,7 +228,9 @@ public class SupportFrame : UserControl
 
 	public bool Cancel()
 	{
-		if (mSupportLog == null)
+		// Read once: the worker's finally block may set mSupportLog to null at any time.
+		GenerateSupportLog supportLog = mSupportLog;
+		if (supportLog == null)
 		{
 			return true;
 		}
@@ -234,7 +238,7 @@ public class SupportFrame : UserControl
 		// Get permission from the support log first.  If we're already exiting,
 		// it will fail and we'll be silent.
 
-		if (mSupportLog.ProcessCancelRequest())
+		if (supportLog.ProcessCancelRequest())
 		{
 			setProgressCancelling();
 

@@ -129,6 +129,7 @@ namespace Valrolio
         System.Timers.Timer mNotificationTimer;
         private static readonly int DEFAULT_BALLOON_TIMEOUT_MSEC = 10000;
         private static readonly int SOFTWARE_UPDATE_BALLOON_TIMEOUT_MSEC = 10000;
+        private static readonly int EXIT_CONNECT_TIMEOUT_MSEC = 5000;
 
         BackgroundWorker mConfigUpdateWorker = null;
         Valrolio.Notification.NotificationHandlers mNotificationHandler = new Valrolio.Notification.NotificationHandlers();
@@ -149,6 +150,9 @@ namespace Valrolio
 
             [DllImport("user32.dll", EntryPoint = "UnhookWinEvent")]
             static internal extern bool UnhookWinEvent(IntPtr hWinEventHook);
+
+            [DllImport("kernel32.dll", EntryPoint = "GetCurrentThreadId")]
+            static internal extern int GetCurrentThreadId();
         }
 
         internal delegate void WinEventDelegate(IntPtr hWinEventHook, uint event_id, IntPtr hwnd, int idObject, int idChild, uint dwEventThread, uint dwmsEventTime);
@@ -789,7 +793,8 @@ namespace Valrolio
         /// <summary>
         /// Connects to this session's own pipe so that Exit goes through the same path as messages
         /// from the agent. This also wakes the listener thread, which is blocked in
-        /// WaitForConnection. Connect has no timeout, so this blocks until the listener is waiting.
+        /// WaitForConnection. Connect waits for the listener for up to EXIT_CONNECT_TIMEOUT_MSEC;
+        /// an earlier Exit has stopped it, and then nothing is sent.
         /// </summary>
         private void SendExitMessage()
         {
@@ -809,7 +814,16 @@ namespace Valrolio
             NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", VALROLIO_SYS_TRAY_PIPE_NAME + mSessionID,
                 PipeDirection.InOut, PipeOptions.WriteThrough, TokenImpersonationLevel.Identification);
 
-            pipeClient.Connect();
+            try
+            {
+                pipeClient.Connect(EXIT_CONNECT_TIMEOUT_MSEC);
+            }
+            catch (TimeoutException)
+            {
+                Log.Debug("The pipe is no longer listening; Exit was already sent.");
+                pipeClient.Close();
+                return;
+            }
 
             pipeClient.Write(buffer.ToArray(), 0, buffer.Count);
             // Waits for the listener's echo, so this returns only after the server has read the
@@ -1473,20 +1487,23 @@ namespace Valrolio
         }
 
         /// <summary>
-        /// The hook is bound to this process and thread, using the managed thread ID. The loop
+        /// The hook is bound to this process and thread, using the system's thread ID. The loop
         /// wakes once a second until OnExit sets the event, and the hook is then removed on the
         /// same thread.
         /// </summary>
         private void WindowsEventMonitorHandler()
         {
+            // Held until the hook is removed, so the collector does not free the callback.
+            WinEventDelegate callback = HandleWindowsEvent;
             IntPtr hWinEventHook = NativeMethods.SetWinEventHook(NativeMethods.EVENT_SYSTEM_DESKTOPSWITCH, NativeMethods.EVENT_SYSTEM_DESKTOPSWITCH, IntPtr.Zero,
-                                                   HandleWindowsEvent, Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId, 0);
+                                                   callback, Process.GetCurrentProcess().Id, NativeMethods.GetCurrentThreadId(), 0);
 
             while (!mWindowsEventMonitorDone.WaitOne(1000))
             {
             };
 
             NativeMethods.UnhookWinEvent(hWinEventHook);
+            GC.KeepAlive(callback);
         }
 
         /// <summary>

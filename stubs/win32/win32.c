@@ -4,9 +4,10 @@
  * its links libuser32.so, libadvapi32.so, libAdvapi32.so, libuserenv.so, libwintrust.so and
  * libWintrust.so on LD_LIBRARY_PATH stand for the other DLLs (see stubs/env.sh).
  *
- * kernel32: events on pthreads (CreateEvent, SetEvent, CloseHandle, WaitForMultipleObjects).
- * advapi32: RegOpenKeyEx opens a key's folder in Mono's registry files; RegNotifyChangeKeyValue
- *           sets the event once that folder's values change (inotify).
+ * kernel32: events on pthreads (CreateEvent, SetEvent, CloseHandle, WaitForMultipleObjects) and
+ *           GetCurrentThreadId.
+ * advapi32: RegOpenKeyEx opens a key's folder in Mono's registry files (RegCloseKey closes it);
+ *           RegNotifyChangeKeyValue sets the event once that folder's values change (inotify).
  * user32:   FindWindow("Shell_TrayWnd") is the owner of the X display's system tray; the inner
  *           tray windows are that same window. No desktop-switch events exist: the hook is inert.
  * userenv:  there is no Group Policy here, so the critical section is always entered.
@@ -21,6 +22,7 @@
 #include <string.h>
 #include <sys/inotify.h>
 #include <sys/stat.h>
+#include <sys/syscall.h>
 #include <time.h>
 #include <unistd.h>
 #include <X11/Xlib.h>
@@ -67,16 +69,25 @@ int SetEvent(void *handle)
     return 1;
 }
 
+/* A closed event is not freed: a pending registry notification may still try to set it. */
 int CloseHandle(void *handle)
 {
     int *magic = handle;
+    int key;
     if (!magic || (*magic != EVENT_MAGIC && *magic != KEY_MAGIC))
         return 0;
     pthread_mutex_lock(&lock);
+    key = *magic == KEY_MAGIC;
     *magic = 0;
     pthread_mutex_unlock(&lock);
-    free(handle);
+    if (key)
+        free(handle);
     return 1;
+}
+
+unsigned GetCurrentThreadId(void)
+{
+    return (unsigned)syscall(SYS_gettid);
 }
 
 /* Answers the index of a signaled event (with waitAll, 0 once all are), WAIT_TIMEOUT or
@@ -151,6 +162,11 @@ int RegOpenKeyEx(uintptr_t key, const char *subKey, int options, int desired, re
     k->magic = KEY_MAGIC;
     *result = k;
     return 0;
+}
+
+int RegCloseKey(regkey_t *key)
+{
+    return key && key->magic == KEY_MAGIC && CloseHandle(key) ? 0 : ERROR_INVALID_HANDLE;
 }
 
 static void *await_change(void *arg)
@@ -253,9 +269,9 @@ int LeaveCriticalPolicySection(void *section)
     return 1;
 }
 
-/* wintrust: declared as LONG by one caller and as a 64-bit value by the other. */
+/* wintrust */
 
-long WinVerifyTrust(void *window, void *action, void *data)
+int WinVerifyTrust(void *window, void *action, void *data)
 {
     return TRUST_E_NOSIGNATURE;
 }

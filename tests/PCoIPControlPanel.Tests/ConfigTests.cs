@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using Microsoft.Win32;
 using Valrolio.Licensing;
 using Xunit;
 
@@ -22,6 +28,61 @@ namespace Valrolio.Tests
             finally
             {
                 TestHost.SetAgentValue("SupportLink", null);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreWrittenUnderTheNameTheyAreReadBy()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(TestHost).TypeHandle);
+            try
+            {
+                Config.Instance.SetValue(ConfigKey.HostPlatform, "on-premises");
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TestHost.AgentKey))
+                {
+                    Assert.Equal("on-premises", key.GetValue("pcoip.host_platform"));
+                }
+            }
+            finally
+            {
+                TestHost.SetAgentValue("pcoip.host_platform", null);
+                TestHost.WaitFor(() => Config.Instance.GetValue<string>(ConfigKey.HostPlatform) == "", 5000);
+            }
+        }
+
+        [Fact]
+        public void TimeIsReadFromAServerThatAnswersAfterTheConnection()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var server = new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    Thread.Sleep(300);
+                    byte[] reply = Encoding.ASCII.GetBytes("\n59000 20-07-09 16:01:59 50 0 0 733.1 UTC(NIST) * \n");
+                    client.GetStream().Write(reply, 0, reply.Length);
+                }
+            }) { IsBackground = true };
+            server.Start();
+            string[] servers = TestHost.Field<string[]>(typeof(InternetDateTime), "NIST_SERVERS");
+            string[] saved = (string[])servers.Clone();
+            FieldInfo port = typeof(InternetDateTime).GetField("SERVER_PORT", BindingFlags.Static | BindingFlags.NonPublic);
+            int savedPort = (int)port.GetValue(null);
+            try
+            {
+                port.SetValue(null, ((IPEndPoint)listener.LocalEndpoint).Port);
+                for (int i = 0; i < servers.Length; i++)
+                {
+                    servers[i] = IPAddress.Loopback.ToString();
+                }
+                Assert.Equal(new DateTime(2020, 7, 9, 16, 1, 59), InternetDateTime.GetNISTDateTime());
+            }
+            finally
+            {
+                saved.CopyTo(servers, 0);
+                port.SetValue(null, savedPort);
+                listener.Stop();
             }
         }
 

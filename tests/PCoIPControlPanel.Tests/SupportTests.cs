@@ -88,6 +88,17 @@ namespace Valrolio.Tests
         }
 
         [Fact]
+        public void ToolThatOutrunsItsTimeoutIsEnded()
+        {
+            string pidFile = Path.GetTempFileName();
+            var launcher = new ProcessLauncher("/bin/sh", "-c \"echo $$ > '" + pidFile + "'; exec sleep 60\"");
+            Assert.False(launcher.AsyncInvokeAndWait(2000));
+            string stat = "/proc/" + File.ReadAllText(pidFile).Trim() + "/stat";
+            File.Delete(pidFile);
+            Assert.True(TestHost.WaitFor(() => !File.Exists(stat) || File.ReadAllText(stat).Contains(") Z "), 5000), "the tool still runs");
+        }
+
+        [Fact]
         public void SupportLinkOpensTheConfiguredLink()
         {
             tray.OnUi(() => TestHost.Call(tray.Support, "supportLinkLabel_LinkClicked", null, null));
