@@ -254,7 +254,7 @@ namespace Valrolio
         /// \A and \Z anchor the whole string; only [0-9a-zA-Z] is allowed, and at least one
         /// character.
         /// </summary>
-        private bool IsAlpahNumericString(string name)
+        private bool IsAlphanumericString(string name)
         {
             Regex rgx = new Regex(@"\A\b[0-9a-zA-Z]+\b\Z");
             return rgx.IsMatch(name);
@@ -279,7 +279,7 @@ namespace Valrolio
             }
 
             // Bucket name limited to max 25 letters.
-            if (bucketName.Length > 25 || !IsAlpahNumericString(bucketName))
+            if (bucketName.Length > 25 || !IsAlphanumericString(bucketName))
             {
                 Log.Error("Bucket update name was not an alphanumeric string or was too long.");
                 return;
