@@ -656,7 +656,7 @@ namespace Valrolio
             }
         }
 
-        private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void buyNowLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"https://store.example/workforce-computing/digital-workspaces.html\""));
         }
@@ -770,7 +770,7 @@ namespace Valrolio
             this.buyNowLinkLabel.TabStop = true;
             this.buyNowLinkLabel.Text = "Purchase Now";
             this.buyNowLinkLabel.TextAlign = ContentAlignment.TopCenter;
-            this.buyNowLinkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.linkLabel1_LinkClicked);
+            this.buyNowLinkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.buyNowLinkLabel_LinkClicked);
             // 
             // licenseStatusLabel
             // 

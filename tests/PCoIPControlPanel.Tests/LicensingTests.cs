@@ -94,7 +94,7 @@ namespace Valrolio.Tests
         [Fact]
         public void PurchaseNowOpensTheStore()
         {
-            tray.OnUi(() => TestHost.Call(tray.Licensing, "linkLabel1_LinkClicked", null, null));
+            tray.OnUi(() => TestHost.Call(tray.Licensing, "buyNowLinkLabel_LinkClicked", null, null));
             Assert.True(TestHost.WaitFor(() => TestHost.Opened().Contains("https://store.example/workforce-computing/digital-workspaces.html")));
         }
     }
