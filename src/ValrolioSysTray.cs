@@ -909,13 +909,12 @@ namespace Valrolio
                         pipeCreated = true;
                         Log.Debug("Creating pipe, name: " + mPipeName);
                     }
-                    // The access rule is for LocalSystemSid despite the variable name. The pipe is
-                    // only reachable under the rights set here and the name prefix.
-                    SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+                    // The pipe is only reachable under the rights set here and the name prefix.
+                    SecurityIdentifier localSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
                     PipeAccessRights pipeRights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes |
                     PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes |
                     PipeAccessRights.CreateNewInstance | PipeAccessRights.Delete | PipeAccessRights.ReadPermissions;
-                    PipeAccessRule accessRule = new PipeAccessRule(everyone, pipeRights, AccessControlType.Allow);
+                    PipeAccessRule accessRule = new PipeAccessRule(localSystem, pipeRights, AccessControlType.Allow);
                     PipeSecurity pipeSecurity = new PipeSecurity();
                     pipeSecurity.SetAccessRule(accessRule);
                     using (
