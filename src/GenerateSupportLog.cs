@@ -1516,7 +1516,7 @@ namespace Valrolio
             {
 
                 // Pad the version to keep columns aligned in the listing.
-                string jsonFileFmt = @"{0,25} : ";
+                string versionFormat = @"{0,25} : ";
                 foreach (string driverFile in driverFiles)
                 {
                     try
@@ -1526,12 +1526,12 @@ namespace Valrolio
                         {
                             version = "<none>";
                         }
-                        string formattedVersion = string.Format(jsonFileFmt, version);
+                        string formattedVersion = string.Format(versionFormat, version);
                         SupportLog(formattedVersion + driverFile);
                     }
                     catch (Exception)
                     {
-                        SupportLog(string.Format(jsonFileFmt, "<unknown>") + driverFile);
+                        SupportLog(string.Format(versionFormat, "<unknown>") + driverFile);
                     }
                 }
             }
