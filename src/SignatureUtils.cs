@@ -58,10 +58,7 @@ namespace Valrolio
         RevocationCheckNone = 0x00000010,   //WTD_REVOCATION_CHECK_NONE
         RevocationCheckEndCert = 0x00000020,   //WTD_REVOCATION_CHECK_END_CERT
         RevocationCheckChain = 0x00000040,   //WTD_REVOCATION_CHECK_CHAIN
-        /// <summary>
-        /// The member name is misspelled; keep it as is since code may refer to it.
-        /// </summary>
-        RecovationCheckChainExcludeRoot = 0x00000080,   //WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT
+        RevocationCheckChainExcludeRoot = 0x00000080,   //WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT
         Safer = 0x00000100,   //WTD_SAFER_FLAG
         HashOnly = 0x00000200,   //WTD_HASH_ONLY_FLAG
         UseDefaultOSVerCheck = 0x00000400,   //WTD_USE_DEFAULT_OSVER_CHECK
