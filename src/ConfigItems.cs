@@ -47,8 +47,7 @@ namespace Valrolio
             serverLocation.IsSensitive = true;
             add(ConfigKey.AgentUpdateS3Region, "", 0, 255).IsSensitive = true;
             add(ConfigKey.AgentUpdateInstallerLocation, "", 0, 1024);
-            // The bucket name is limited to 25 characters.
-            add(ConfigKey.AgentUpdateBucketName, "", 0, 25);
+            add(ConfigKey.AgentUpdateBucketName, "", 0, Constants.MAX_UPDATE_BUCKET_NAME_LENGTH);
         }
 
         private static IConfigItem add(IConfigItem item)

@@ -27,7 +27,7 @@ namespace Valrolio
         static readonly string ZIP_FILE_NAME_CLIENT = "supportbundle-client";
         static readonly int PROCESS_LAUNCH_TIMEOUT_MS = 180000;
 
-        private const int WAIT_TIMEOUT = 258;
+        private const int WAIT_TIMEOUT = Constants.ERROR_WAIT_TIMEOUT;
 
         /// <summary>
         /// One progress phase per enum member: gathering and archiving.
@@ -171,7 +171,7 @@ namespace Valrolio
 
         private void RunLicenseScript(string script, string arguments)
         {
-            int timeoutMs = 180000;
+            int timeoutMs = PROCESS_LAUNCH_TIMEOUT_MS;
 
             string stdout, stderr;
 

@@ -148,8 +148,7 @@ namespace Valrolio
             {
                 if (powershellProcess.AsyncInvokeAndWait(timeout_ms) == false)
                 {
-                    // A timeout is reported to callers as exit code 258.
-                    powershellProcess.ExeReturnCode = 258;
+                    powershellProcess.ExeReturnCode = Constants.ERROR_WAIT_TIMEOUT;
                 }
             }
             stdout = powershellProcess.ExeStdOut;

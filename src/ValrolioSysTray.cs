@@ -278,8 +278,7 @@ namespace Valrolio
                 Log.Debug("AgentUpdate bucket name override detected.");
             }
 
-            // Bucket name limited to max 25 letters.
-            if (bucketName.Length > 25 || !IsAlphanumericString(bucketName))
+            if (bucketName.Length > Constants.MAX_UPDATE_BUCKET_NAME_LENGTH || !IsAlphanumericString(bucketName))
             {
                 Log.Error("Bucket update name was not an alphanumeric string or was too long.");
                 return;
