@@ -40,7 +40,7 @@ namespace Valrolio
                 Marshal.StructureToPtr(wvtData, pWvtData, true);
 
                 // call the native WinVerifyTrust API function.
-                result = AuthenticodePolicyVerifier.NativeMethods.WinVerifyTrust(IntPtr.Zero, pGuid, pWvtData);
+                result = NativeMethods.WinVerifyTrust(IntPtr.Zero, pGuid, pWvtData);
             }
             return result;
 

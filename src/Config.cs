@@ -398,7 +398,7 @@ namespace Valrolio
             }
             catch (Exception e)
             {
-                Log.Debug("exception: " + e + Environment.NewLine + "keyName: " + keyName + ", value: " + (string) value);
+                Log.Debug("exception: " + e + Environment.NewLine + "keyName: " + keyName + ", value: " + value);
                 Log.Error("Exception while setting a value in the registry: " + e.Message);
             }
         }

@@ -242,8 +242,7 @@ namespace Valrolio
 
         private void mRegisterLicenseWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            int regCodeResult = RegisterLicense(e.Argument as LicenseRegistrationParam);
-            e.Result = regCodeResult;
+            e.Result = RegisterLicense(e.Argument as LicenseRegistrationParam);
         }
 
         private void SetLicenseStatusText(string text)
@@ -451,8 +450,7 @@ namespace Valrolio
                 // date is today plus the count; 30 days left shows the date 30 days ahead.
                 if (daysUntilExpiry >= 0)
                 {
-                    DateTime expiry = DateTime.Now;
-                    expiry = expiry.AddDays(daysUntilExpiry);
+                    DateTime expiry = DateTime.Now.AddDays(daysUntilExpiry);
                     newLicenseStatus = string.Format(Resources.BalloonLicensingMessageExpiring, expiry.ToLongDateString());
                 }
                 else
@@ -465,8 +463,7 @@ namespace Valrolio
                 int daysUntilExpiry = LicenseStatus.DaysUntilExpiry;
                 if (daysUntilExpiry >= 0)
                 {
-                    DateTime expiry = DateTime.Now;
-                    expiry = expiry.AddDays(daysUntilExpiry);
+                    DateTime expiry = DateTime.Now.AddDays(daysUntilExpiry);
                     newLicenseStatus = string.Format(Resources.LicensingGracePeriodExpiring, expiry.ToLongDateString());
                 }
                 else
@@ -668,8 +665,7 @@ namespace Valrolio
 
         private void useProxyCheckBox_checkedChanged(object sender, EventArgs e)
         {
-            bool useProxy = useProxyCheckBox.Checked;
-            EnableProxyControls(useProxy);
+            EnableProxyControls(useProxyCheckBox.Checked);
         }
 
         private void registrationCodeTextBox_Enter(object sender, EventArgs e)
