@@ -1838,14 +1838,14 @@ namespace Valrolio
         /// </summary>
         public bool ProcessCancelRequest()
         {
-            bool restart = false;
+            bool wasProcessing = false;
             bool cancelAllowed = false;
 
             lock (mProcessingLock)
             {
                 if (mProcessing)
                 {
-                    restart = mProcessing;
+                    wasProcessing = mProcessing;
                     cancelAllowed = mProgressDialog.CancelProcessingDialog();
                 }
                 if (cancelAllowed)
@@ -1855,7 +1855,7 @@ namespace Valrolio
                 }
             }
 
-            return (restart && cancelAllowed);
+            return (wasProcessing && cancelAllowed);
         }
 
         /// <summary>

@@ -132,7 +132,7 @@ namespace Valrolio
                 {
                     using (Stream responseStream = response.GetResponseStream())
                     {
-                        using (Stream binReader = File.Create(destPath)) //Exceptions possible
+                        using (Stream fileStream = File.Create(destPath)) //Exceptions possible
                         {
                             // Variables used for downloading the file
                             byte[] buffer = new byte[BUFFER_LEN]; // Chunk size to be read
@@ -140,7 +140,7 @@ namespace Valrolio
 
                             while ((bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
                             {
-                                binReader.Write(buffer, 0, bytesRead);
+                                fileStream.Write(buffer, 0, bytesRead);
                             }
                         }
                     }
